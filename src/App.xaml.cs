@@ -162,7 +162,7 @@ public partial class App : Application
         // dispatcher.
         if (e.Args.Any(a => a.Equals("--streaming", StringComparison.OrdinalIgnoreCase))) Current.Dispatcher.InvokeAsync(ShowStreaming);
         if (e.Args.Any(a => a.Equals("--account", StringComparison.OrdinalIgnoreCase)))
-            Current.Dispatcher.InvokeAsync(() => { Window w = !string.IsNullOrWhiteSpace(Settings.ShareApiKey) ? new AccountDetailsWindow() : new AccountWindow(); w.Show(); w.Activate(); });
+            Current.Dispatcher.InvokeAsync(() => { Window w = !string.IsNullOrWhiteSpace(Settings.ShareApiKey) ? new AccountDetailsWindow() : new AccountWindow(); w.ShowDialog(); });
 
         // Commands from later launches arrive off the UI thread, so they are marshalled with
         // Invoke. The listener stops when the shutdown token is cancelled.
