@@ -148,19 +148,7 @@ public sealed class CaptureService : IAsyncDisposable
         var stream = _stream;
         _stream = null;
         if (stream is null) return;
-        try
-        {
-            if (!stream.HasExited)
-            {
-                await stream.StandardInput.WriteAsync('q');
-                await stream.StandardInput.FlushAsync();
-                using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                try { await stream.WaitForExitAsync(wait.Token); }
-                catch (OperationCanceledException) { stream.Kill(entireProcessTree: true); }
-            }
-        }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException) { }
-        stream.Dispose();
+        await FfmpegLocator.StopAsync(stream);
         Log?.Invoke("Streaming stopped.");
     }
 

@@ -49,6 +49,24 @@ public static class FfmpegLocator
         return process;
     }
 
+    /// <summary>Asks a started ffmpeg to finish its output and quit ("q"); kills it when it does not.</summary>
+    public static async Task StopAsync(Process process)
+    {
+        try
+        {
+            if (!process.HasExited)
+            {
+                await process.StandardInput.WriteAsync('q');
+                await process.StandardInput.FlushAsync();
+                using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+                try { await process.WaitForExitAsync(wait.Token); }
+                catch (OperationCanceledException) { process.Kill(entireProcessTree: true); }
+            }
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException) { }
+        finally { process.Dispose(); }
+    }
+
     private static ProcessStartInfo StartInfo(string tool, string arguments) => new(tool, "-hide_banner " + arguments)
     {
         RedirectStandardOutput = true,

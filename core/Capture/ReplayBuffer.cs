@@ -79,25 +79,11 @@ public sealed class ReplayBuffer : IAsyncDisposable
         _recorder.BeginOutputReadLine();
     }
 
-    /// <summary>Asks ffmpeg to finish its segment and quit; kills it when it does not.</summary>
     public async Task StopAsync()
     {
         var recorder = _recorder;
         _recorder = null;
-        if (recorder is null) return;
-        try
-        {
-            if (!recorder.HasExited)
-            {
-                await recorder.StandardInput.WriteAsync('q');
-                await recorder.StandardInput.FlushAsync();
-                using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                try { await recorder.WaitForExitAsync(wait.Token); }
-                catch (OperationCanceledException) { recorder.Kill(entireProcessTree: true); }
-            }
-        }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException) { }
-        finally { recorder.Dispose(); }
+        if (recorder is not null) await FfmpegLocator.StopAsync(recorder);
     }
 
     /// <summary>The finished segments, oldest first, from each run's segment list.</summary>
