@@ -124,7 +124,7 @@ public sealed class EditProject
             var sound = Media();
             sound.AudioTrack = stream;
             items.Add(sound);
-            TrackFor(TrackKind.Audio, probe.HasVideo ? null : wanted, stream).Items.Add(sound);
+            TrackFor(TrackKind.Audio, stream == 0 ? wanted : null, stream).Items.Add(sound);
         }
         return items;
     }

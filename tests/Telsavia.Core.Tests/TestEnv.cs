@@ -2,6 +2,10 @@ using System.Runtime.CompilerServices;
 using Telsavia.Core.Capture;
 using Telsavia.Core.Config;
 
+// The capture tests record the screen in real time; other tests' encodes running beside them
+// would starve the recorder on a small machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Telsavia.Core.Tests;
 
 /// <summary>Keeps every test's settings, index and caches out of the user's own folders, and makes media with ffmpeg.</summary>
