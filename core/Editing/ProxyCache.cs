@@ -14,7 +14,6 @@ public sealed class MediaInfo
     public int Width { get; set; }
     public int Height { get; set; }
     public double Duration { get; set; }
-    public int AudioStreams { get; set; }
     public List<Moment> Moments { get; set; } = new();
 }
 
@@ -64,7 +63,7 @@ public sealed class ProxyMedia
             var probe = await FfmpegLocator.ProbeAsync(Source);
             Info = new MediaInfo
             {
-                Width = probe.Width, Height = probe.Height, Duration = probe.Duration, AudioStreams = probe.AudioStreams,
+                Width = probe.Width, Height = probe.Height, Duration = probe.Duration,
                 Moments = probe.Chapters.Select(c => new Moment(c.At, c.Title)).ToList(),
             };
             updated(this);
