@@ -8,11 +8,11 @@ public sealed class TelsaviaSettings
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     /// <summary>LocalApplicationData/Telsavia: settings, logs, the library index and caches.</summary>
-    public static string ConfigDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Telsavia");
+    public static string ConfigDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Telsavia");
 
     private static string SettingsPath => Path.Combine(ConfigDirectory, "settings.json");
 
-    public string ClipDirectory { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "LensCap");
+    public string ClipDirectory { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "LensCap");
     public int ClipSeconds { get; set; } = 30;
     public int BufferSeconds { get; set; } = 120;
     public double MinFreeSpaceGb { get; set; } = 2;

@@ -14,11 +14,15 @@ public class SingleInstanceTests
 
         using var stop = new CancellationTokenSource();
         var received = new TaskCompletionSource<string>();
-        SingleInstance.StartListener(command => received.TrySetResult(command), stop.Token);
+        var dialogOpen = new ManualResetEventSlim();
+        SingleInstance.StartListener(command => { received.TrySetResult(command); dialogOpen.Wait(); }, stop.Token);
         await Task.Delay(300);
 
         Assert.True(SingleInstance.TrySignal("settings"));
         Assert.Equal("settings", await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        // The first handler is still busy (a modal Settings dialog): the next launch still gets through.
+        Assert.True(SingleInstance.TrySignal("library"));
+        dialogOpen.Set();
         stop.Cancel();
     }
 }

@@ -14,7 +14,7 @@ internal static class TestEnv
     public static readonly string Root = Path.Combine(Path.GetTempPath(), $"lenscap-tests-{Guid.NewGuid():N}");
 
     [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "appdata"));
+    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "appdata")).FullName);
 
     public static string NewFolder()
     {
