@@ -63,6 +63,8 @@ public sealed class CaptureService : IAsyncDisposable
     private async Task TickAsync()
     {
         if (OperatingSystem.IsWindows()) TrackForeground();
+        // Also while paused or waiting, so that no save hands out footage older than the buffer.
+        _buffer.Prune();
         var root = Path.GetPathRoot(Path.GetFullPath(_settings.ClipDirectory))!;
         if (new DriveInfo(root).AvailableFreeSpace < _settings.MinFreeSpaceGb * 1024 * 1024 * 1024)
         {
@@ -76,7 +78,6 @@ public sealed class CaptureService : IAsyncDisposable
             SetStatus(ServiceStatus.WaitingForGame);
             return;
         }
-        _buffer.Prune();
         if (_buffer.IsRunning)
         {
             // A recorder that has stayed up a while is healthy again.

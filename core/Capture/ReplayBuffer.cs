@@ -61,8 +61,9 @@ public sealed class ReplayBuffer : IAsyncDisposable
         _run++;
         lock (_stderr) _stderr.Clear();
         var prefix = Path.Combine(_folder, $"r{_run:D3}");
-        // A keyframe every second lets a clip start within a second of the asked length.
-        _recorder = FfmpegLocator.Start($"-y {ScreenInput(30)} -c:v libx264 -preset ultrafast -tune zerolatency -pix_fmt yuv420p -g 30 " +
+        // A keyframe every second lets a clip start within a second of the asked length. Only errors
+        // are printed, so the last lines are the reason when it dies.
+        _recorder = FfmpegLocator.Start($"-y -nostats -v error {ScreenInput(30)} -c:v libx264 -preset ultrafast -tune zerolatency -pix_fmt yuv420p -g 30 " +
             $"-f segment -segment_time {SegmentSeconds} -reset_timestamps 1 -segment_list_type csv -segment_list \"{prefix}.csv\" \"{prefix}-%06d.ts\"");
         StartedUtc = DateTime.UtcNow;
         lock (_runStarts) _runStarts[_run] = StartedUtc;
@@ -142,7 +143,8 @@ public sealed class ReplayBuffer : IAsyncDisposable
         var parts = picked.GroupBy(s => s.Run).OrderBy(g => g.Key).Select(g => g.ToList()).ToList();
         // Only the oldest part starts past the asked span, so only it is cut.
         double cut = Math.Max(0, covered - seconds);
-        for (int i = 0; i < parts.Count - 1; i++)
+        // A destination is a temporary file outside the library: there only the newest part is kept.
+        for (int i = 0; destination is null && i < parts.Count - 1; i++)
         {
             var earlier = await JoinAsync(parts[i], i == 0 ? cut : 0, NewClipPath(_settings, game, suffix, ".mp4", parts[i][^1].EndUtc.ToLocalTime()), game);
             EarlierPartSaved?.Invoke(earlier);
@@ -160,7 +162,8 @@ public sealed class ReplayBuffer : IAsyncDisposable
         var chapters = "";
         if (moments.Count > 0)
         {
-            var text = new StringBuilder(";FFMETADATA1\n");
+            // An mp4's chapter list starts at 0: an untitled lead-in keeps the first moment where it was.
+            var text = new StringBuilder($";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND={(long)(moments[0].AtUtc - startUtc).TotalMilliseconds}\ntitle=\n");
             foreach (var m in moments)
             {
                 long ms = (long)(m.AtUtc - startUtc).TotalMilliseconds;

@@ -64,7 +64,8 @@ public sealed class ProxyMedia
             Info = new MediaInfo
             {
                 Width = probe.Width, Height = probe.Height, Duration = probe.Duration,
-                Moments = probe.Chapters.Select(c => new Moment(c.At, c.Title)).ToList(),
+                // The capture's untitled lead-in chapter is no moment.
+                Moments = probe.Chapters.Where(c => c.Title != "").Select(c => new Moment(c.At, c.Title)).ToList(),
             };
             updated(this);
             if (IsImageFile(Source)) { Finish(updated); return; }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Telsavia.Core.Capture;
+using Telsavia.Core.Editing;
 
 namespace Telsavia.Core.Tests;
 
@@ -35,8 +36,30 @@ public class CaptureTests
         Assert.StartsWith("Desktop 20", Path.GetFileName(clip.Path));
         var probe = await TestEnv.ProbeAsync(clip.Path);
         Assert.InRange(probe.Duration, 2.5, 4.5);
-        Assert.Contains(probe.Chapters, c => c.Title == "bookmark");
         Assert.Equal(ServiceStatus.Recording, statuses.First());
+        // Marked a second before the save, so about 2 s into a 3 s clip, where the Studio reads it back.
+        var proxy = new ProxyCache(TestEnv.NewFolder()).Get(clip.Path)!;
+        Assert.True(await WaitForAsync(() => proxy.Ready, 30));
+        var moment = Assert.Single(proxy.Info.Moments);
+        Assert.Equal("bookmark", moment.Kind);
+        Assert.InRange(moment.At, 1.5, 2.5);
+    }
+
+    [Fact]
+    public async Task WhileWaitingForAGameNoFootageOlderThanTheBufferIsSaved()
+    {
+        var settings = TestEnv.Settings();
+        settings.BufferSeconds = 2;
+        await using var service = new CaptureService(settings);
+        await service.StartAsync();
+        Assert.True(await WaitForAsync(() => service.Status == ServiceStatus.Recording, 5));
+        await Task.Delay(3000);
+
+        settings.RecordOnlyInGames = true;
+        Assert.True(await WaitForAsync(() => service.Status == ServiceStatus.WaitingForGame, 5));
+        await Task.Delay(4000);
+
+        Assert.Null(await service.SaveClipAsync(null));
     }
 
     [Fact]
@@ -62,6 +85,12 @@ public class CaptureTests
             Assert.NotEqual(earlier.Path, newer.Path);
             Assert.True(File.Exists(earlier.Path));
             Assert.InRange(earlier.Duration.TotalSeconds + newer.Duration.TotalSeconds, 4, 12);
+
+            // The stream replay goes to its own file: no earlier part lands in the library.
+            var inLibrary = Directory.GetFiles(settings.ClipDirectory, "*", SearchOption.AllDirectories).Length;
+            var replay = await buffer.SaveAsync(30, "Replay", destination: Path.Combine(TestEnv.NewFolder(), "replay.mp4"));
+            Assert.True(File.Exists(replay!.Path));
+            Assert.Equal(inLibrary, Directory.GetFiles(settings.ClipDirectory, "*", SearchOption.AllDirectories).Length);
         }
         finally { ReplayBuffer.EarlierPartSaved -= onEarlier; }
     }

@@ -21,7 +21,7 @@ public class SingleInstanceTests
         Assert.True(SingleInstance.TrySignal("settings"));
         Assert.Equal("settings", await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         // The first handler is still busy (a modal Settings dialog): the next launch still gets through.
-        Assert.True(SingleInstance.TrySignal("library"));
+        Assert.True(await Task.Run(() => SingleInstance.TrySignal("library")).WaitAsync(TimeSpan.FromSeconds(5)));
         dialogOpen.Set();
         stop.Cancel();
     }
