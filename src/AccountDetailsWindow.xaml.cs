@@ -25,11 +25,13 @@ public partial class AccountDetailsWindow : Window
         catch (Exception ex) { LimitsText.Text = "Could not reach the server: " + ex.Message; }
     }
 
-    private void OnSignOut(object sender, RoutedEventArgs e)
+    private async void OnSignOut(object sender, RoutedEventArgs e)
     {
         App.Settings.ShareApiKey = null;
         App.Settings.ShareUsername = null;
         App.Settings.Save();
+        // The next account on this machine must not see this one's cloud clips.
+        await App.Library.ForgetRemoteOnlyAsync();
         Close();
     }
 }

@@ -36,8 +36,10 @@ public sealed class ClipLibrary
     /// <summary>Every clip and screenshot on disk, newest first, with the remote-only uploads.</summary>
     public List<ClipInfo> Scan()
     {
+        // Start-up retention may remove a file between the listing and its reading: it is left out.
+        ClipInfo? Read(string path) { try { return FromFile(path); } catch (FileNotFoundException) { return null; } }
         var clips = Directory.Exists(_settings.ClipDirectory)
-            ? Directory.EnumerateFiles(_settings.ClipDirectory, "*", SearchOption.AllDirectories).Where(IsMedia).Select(FromFile).ToList()
+            ? Directory.EnumerateFiles(_settings.ClipDirectory, "*", SearchOption.AllDirectories).Where(IsMedia).Select(Read).OfType<ClipInfo>().ToList()
             : new List<ClipInfo>();
         lock (_index) clips.AddRange(_index.Values.Where(c => c.IsRemoteOnly && !File.Exists(c.Path)));
         return clips.OrderByDescending(c => c.Created).ToList();
@@ -100,7 +102,8 @@ public sealed class ClipLibrary
         string json;
         lock (_index) json = JsonSerializer.Serialize(_index.Values.ToList());
         Directory.CreateDirectory(TelsaviaSettings.ConfigDirectory);
-        var temp = IndexPath + ".tmp";
+        // A temp file of its own, so that saves at the same time do not move each other's.
+        var temp = IndexPath + $".{Guid.NewGuid():N}.tmp";
         await File.WriteAllTextAsync(temp, json);
         File.Move(temp, IndexPath, overwrite: true);
     }
@@ -152,6 +155,15 @@ public sealed class ClipLibrary
         }
         if (added > 0) await SaveIndexAsync();
         return added;
+    }
+
+    /// <summary>On sign-out: the account's uploads that have no local file leave the library; local clips keep their links.</summary>
+    public async Task ForgetRemoteOnlyAsync()
+    {
+        lock (_index)
+            foreach (var clip in _index.Values.Where(c => c.IsRemoteOnly).ToList())
+                _index.Remove(clip.Path);
+        await SaveIndexAsync();
     }
 
     /// <summary>Downloads a remote-only entry into its game's folder, after which it is an ordinary clip.</summary>

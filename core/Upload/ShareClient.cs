@@ -6,7 +6,7 @@ namespace Telsavia.Core.Upload;
 /// <summary>What the account may share: the encoder fits a clip to these. 0 means no limit.</summary>
 public sealed record ShareLimits(long MaxBytes, int MaxSeconds)
 {
-    public string Summary => $"{(MaxBytes > 0 ? $"{MaxBytes / 1024 / 1024}MB" : "any size")}, {(MaxSeconds > 0 ? $"{MaxSeconds}s" : "any length")} per clip";
+    public string Summary => $"{(MaxBytes > 0 ? Clips.ClipInfo.FormatSize(MaxBytes) : "any size")}, {(MaxSeconds > 0 ? $"{MaxSeconds}s" : "any length")} per clip";
 }
 
 public sealed record ShareAccount(string Username, ShareLimits Limits);

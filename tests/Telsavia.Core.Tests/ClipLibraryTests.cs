@@ -1,3 +1,4 @@
+using Telsavia.Core.Capture;
 using Telsavia.Core.Clips;
 
 namespace Telsavia.Core.Tests;
@@ -68,9 +69,14 @@ public class ClipLibraryTests
         var source = await TestEnv.VideoAsync(Path.Combine(folder, "source.mp4"), 6);
         var output = Path.Combine(folder, "out.mp4");
 
-        await ClipTrimmer.TrimAsync(source, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(4), output, mode);
+        // Cut between keyframes (one a second): Fast keeps the frames from the keyframe before,
+        // Precise only the asked 2 s (60 frames).
+        await ClipTrimmer.TrimAsync(source, TimeSpan.FromSeconds(2.5), TimeSpan.FromSeconds(4.5), output, mode);
 
         Assert.InRange((await TestEnv.ProbeAsync(output)).Duration, 1.9, mode == TrimMode.Precise ? 2.1 : 3.1);
+        var frames = await FfmpegLocator.RunProbeAsync($"-v error -select_streams v -count_packets -show_entries stream=nb_read_packets -of csv=p=0 \"{output}\"",
+            TimeSpan.FromSeconds(30), CancellationToken.None);
+        Assert.InRange(int.Parse(frames), 59, mode == TrimMode.Precise ? 61 : 91);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Telsavia.Core.Capture;
 using Telsavia.Core.Clips;
 using Telsavia.Core.Upload;
 
@@ -60,6 +61,28 @@ public class SharingTests
         var fits = await ShareEncoder.PrepareAsync(clip, TestEnv.Settings(), new Progress<string>(), CancellationToken.None, new ShareLimits(100_000_000, 60));
         Assert.False(fits.IsTemporary);
         Assert.Equal(clip, fits.Path);
+        fits.Cleanup();
+        Assert.True(File.Exists(clip));
+    }
+
+    [Fact]
+    public async Task AScreenshotOverTheSizeLimitIsSharedAsASmallerPicture()
+    {
+        var shot = Path.Combine(TestEnv.NewFolder(), "Desktop", "shot.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(shot)!);
+        // Noise does not compress, so the PNG is large.
+        await FfmpegLocator.RunAsync($"-y -f lavfi -i nullsrc=s=640x480,geq=random(1)*255:128:128 -frames:v 1 \"{shot}\"", TimeSpan.FromMinutes(1), CancellationToken.None);
+        var limits = new ShareLimits(new FileInfo(shot).Length / 4, 1);
+
+        var prepared = await ShareEncoder.PrepareAsync(shot, TestEnv.Settings(), new Progress<string>(), CancellationToken.None, limits);
+
+        Assert.True(prepared.IsTemporary);
+        Assert.EndsWith(".jpg", prepared.Path);
+        Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, File.ReadAllBytes(prepared.Path)[..3]);
+        Assert.InRange(prepared.UploadBytes, 1, limits.MaxBytes);
+        prepared.Cleanup();
+        Assert.False(File.Exists(prepared.Path));
+        Assert.True(File.Exists(shot));
     }
 
     [Fact]
@@ -69,12 +92,13 @@ public class SharingTests
         var clip = await TestEnv.VideoAsync(Path.Combine(TestEnv.NewFolder(), "Hollowcross", "round.mp4"), 2);
         using var client = new ShareClient(server.Url, await SignUpAsync(server, "wren"));
         await client.UploadAsync(clip, "Hollowcross", "round one", new Progress<UploadProgress>());
+        await client.UploadAsync(clip, "Hollowcross", "round two", new Progress<UploadProgress>());
         var settings = TestEnv.Settings();
         var library = new ClipLibrary(settings);
 
-        Assert.Equal(1, await library.RestoreUploadsAsync(client));
-        var remote = Assert.Single(library.Scan());
-        Assert.True(remote.IsRemoteOnly);
+        Assert.Equal(2, await library.RestoreUploadsAsync(client));
+        Assert.All(library.Scan(), c => Assert.True(c.IsRemoteOnly));
+        var remote = library.Scan().Single(c => c.FileName == "round one");
         Assert.Equal("Hollowcross", remote.Game);
 
         await library.DownloadAsync(remote, client);
@@ -82,7 +106,13 @@ public class SharingTests
         Assert.False(remote.IsRemoteOnly);
         Assert.Equal(File.ReadAllBytes(clip), File.ReadAllBytes(remote.Path));
         Assert.Equal(0, await library.RestoreUploadsAsync(client));
-        Assert.False(Assert.Single(library.Scan()).IsRemoteOnly);
+        Assert.Single(library.Scan(), c => c.IsRemoteOnly);
+
+        // Signing out takes the account's cloud clips out of the library and its saved index; the downloaded one stays with its link.
+        await library.ForgetRemoteOnlyAsync();
+        var left = Assert.Single(new ClipLibrary(settings).Scan());
+        Assert.Equal(remote.Path, left.Path);
+        Assert.Equal(remote.ShareUrl, left.ShareUrl);
     }
 
     /// <summary>Reports on the caller's thread, so every report is in before the upload returns.</summary>
