@@ -99,7 +99,8 @@ public static class FfmpegLocator
         }
         catch (OperationCanceledException)
         {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            // Waited for, so that the caller can remove what it was writing.
+            try { process.Kill(entireProcessTree: true); process.WaitForExit(); } catch (InvalidOperationException) { }
             if (cancellationToken.IsCancellationRequested) throw;
             throw new TimeoutException($"{Path.GetFileNameWithoutExtension(tool)} took longer than {timeout.TotalSeconds:F0}s. {Tail(stderr)}");
         }
@@ -130,8 +131,9 @@ public static class FfmpegLocator
         {
             var type = stream.GetProperty("codec_type").GetString();
             if (type == "audio") audio++;
-            // Cover art inside audio files is a video stream too, but only a picture.
-            if (type != "video" || video) continue;
+            // Cover art inside audio files is a video stream too, but only a picture: not video.
+            bool cover = stream.TryGetProperty("disposition", out var disposition) && disposition.TryGetProperty("attached_pic", out var pic) && pic.GetInt32() == 1;
+            if (type != "video" || video || cover) continue;
             video = true;
             width = stream.GetProperty("width").GetInt32();
             height = stream.GetProperty("height").GetInt32();

@@ -51,7 +51,8 @@ public sealed class ProxyMedia
     /// <summary>The proxy frame nearest to a source time, or null before it exists.</summary>
     public string? FramePath(double sourceTime)
     {
-        int last = (int)Math.Floor(Info.Duration * FramesPerSecond);
+        // ffmpeg's fps filter makes one frame per started step, rounded; the last stands for the end.
+        int last = (int)Math.Round(Info.Duration * FramesPerSecond, MidpointRounding.AwayFromZero) - 1;
         var path = Path.Combine(Folder, $"f{Math.Clamp((int)Math.Round(sourceTime * FramesPerSecond), 0, Math.Max(0, last)) + 1:D6}.jpg");
         return File.Exists(path) ? path : null;
     }

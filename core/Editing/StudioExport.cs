@@ -26,7 +26,7 @@ public static class StudioExport
         await File.WriteAllTextAsync(script, BuildGraph(project, textPngs, sizes, out var inputs), cancellationToken);
         try
         {
-            await FfmpegLocator.RunAsync($"-y {inputs} -filter_complex_script \"{script}\" -map [vout] -map [aout] -c:v libx264 -preset veryfast -crf 20 " +
+            await FfmpegLocator.RunAsync($"-y {inputs} -filter_complex_script \"{script}\" -map [vout] -map [aout] -map_chapters -1 -map_metadata -1 -c:v libx264 -preset veryfast -crf 20 " +
                 $"-pix_fmt yuv420p -r {Fps} -c:a aac -b:a 192k -t {N(duration)} -movflags +faststart \"{output}\"",
                 TimeSpan.FromHours(4), cancellationToken, line =>
                 {
@@ -34,6 +34,12 @@ public static class StudioExport
                     if (at >= 0 && TimeSpan.TryParse(line.AsSpan(at + 5, Math.Min(11, line.Length - at - 5)), CultureInfo.InvariantCulture, out var time))
                         progress?.Report(Math.Clamp(time.TotalSeconds / duration, 0, 1));
                 });
+        }
+        catch
+        {
+            // A half-written export would show up in the library as a broken clip.
+            try { File.Delete(output); } catch (IOException) { }
+            throw;
         }
         finally { File.Delete(script); }
         progress?.Report(1);

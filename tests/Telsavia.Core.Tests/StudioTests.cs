@@ -1,3 +1,4 @@
+using Telsavia.Core.Capture;
 using Telsavia.Core.Editing;
 
 namespace Telsavia.Core.Tests;
@@ -31,6 +32,11 @@ public class StudioTests
 
         var pair = await project.AddMediaAsync(await TestEnv.VideoAsync(Path.Combine(folder, "v.mp4"), 2), 3, track: 1);
         var picture = await project.AddMediaAsync(await TestEnv.PictureAsync(Path.Combine(folder, "p.png")), 0, track: 4);
+        // Music with cover art is a sound, not a video.
+        var song = Path.Combine(folder, "song.mp3");
+        await FfmpegLocator.RunAsync($"-y -f lavfi -i sine=duration=2 -i \"{Path.Combine(folder, "p.png")}\" -map 0 -map 1 -c:v png -disposition:v attached_pic \"{song}\"",
+            TimeSpan.FromMinutes(1), CancellationToken.None);
+        var sound = Assert.Single(await project.AddMediaAsync(song, 0, track: 4));
 
         Assert.Equal(2, pair.Count);
         Assert.Same(project.Tracks[1], project.TrackOf(pair[0]));
@@ -40,6 +46,7 @@ public class StudioTests
         Assert.InRange(pair[0].SourceDuration, 1.9, 2.2);
         Assert.Equal(ItemKind.Image, Assert.Single(picture).Kind);
         Assert.Equal(TrackKind.Video, project.TrackOf(picture[0])!.Kind);
+        Assert.Same(project.Tracks[4], project.TrackOf(sound));
     }
 
     [Fact]
@@ -59,6 +66,7 @@ public class StudioTests
         Assert.InRange(proxy.PeaksFor(0).Length, 95, 105);
         Assert.Contains(proxy.PeaksFor(0), level => level > 20);
         Assert.NotNull(proxy.FramePath(1));
+        Assert.NotNull(proxy.FramePath(proxy.Info.Duration - 0.05));
         Assert.False(missing.Ready);
         Assert.NotNull(missing.Error);
     }
@@ -68,7 +76,12 @@ public class StudioTests
     {
         var folder = TestEnv.NewFolder();
         var project = new EditProject { Width = 640, Height = 360, Tracks = EditProject.CreateDefault().Tracks };
-        await project.AddMediaAsync(await TestEnv.VideoAsync(Path.Combine(folder, "a.mp4"), 3), 0);
+        // A capture with a moment: its chapter must not come along into the export.
+        var capture = Path.Combine(folder, "a.mp4");
+        File.WriteAllText(capture + ".txt", ";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=1000\ntitle=bookmark\n");
+        await FfmpegLocator.RunAsync($"-i \"{await TestEnv.VideoAsync(Path.Combine(folder, "raw.mp4"), 3)}\" -i \"{capture}.txt\" -map 0 -map_chapters 1 -c copy \"{capture}\"",
+            TimeSpan.FromMinutes(1), CancellationToken.None);
+        await project.AddMediaAsync(capture, 0);
         var overlay = await project.AddMediaAsync(await TestEnv.VideoAsync(Path.Combine(folder, "b.mp4"), 3, size: "640x480"), 1.5, track: 1);
         foreach (var part in overlay) (part.Speed, part.Duration) = (2, 1.5);
         overlay[0].Scale = 0.4;
@@ -82,11 +95,35 @@ public class StudioTests
         var png = await TestEnv.PictureAsync(Path.Combine(folder, "text.png"));
         var output = Path.Combine(folder, "export.mp4");
 
-        await StudioExport.ExportAsync(project, output, new Dictionary<EditItem, string> { [text] = png }, null, CancellationToken.None);
+        var texts = new Dictionary<EditItem, string> { [text] = png };
+        using (var cancel = new CancellationTokenSource())
+        {
+            var cancelled = StudioExport.ExportAsync(project, output, texts, null, cancel.Token);
+            while (!File.Exists(output) && !cancelled.IsCompleted) await Task.Delay(10);
+            cancel.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+            Assert.False(File.Exists(output));
+        }
+
+        await StudioExport.ExportAsync(project, output, texts, null, CancellationToken.None);
 
         var probe = await TestEnv.ProbeAsync(output);
         Assert.Equal((640, 360), (probe.Width, probe.Height));
         Assert.InRange(probe.Duration, 3.9, 4.2);
         Assert.Equal(1, probe.AudioStreams);
+        Assert.Empty(probe.Chapters);
+        // At 3.5 s only the picture is on: the frame is not black, and the clips' sound is heard.
+        var stats = new List<string>();
+        await FfmpegLocator.RunAsync($"-ss 3.5 -i \"{output}\" -frames:v 1 -vf signalstats,metadata=print:key=lavfi.signalstats.YAVG -f null -",
+            TimeSpan.FromMinutes(1), CancellationToken.None, line => { lock (stats) stats.Add(line); });
+        Assert.True(Value(stats, "YAVG=") > 40);
+        await FfmpegLocator.RunAsync($"-i \"{output}\" -af volumedetect -f null -", TimeSpan.FromMinutes(1), CancellationToken.None, line => { lock (stats) stats.Add(line); });
+        Assert.True(Value(stats, "max_volume:") > -40);
+    }
+
+    private static double Value(List<string> lines, string key)
+    {
+        var line = lines.Last(l => l.Contains(key));
+        return double.Parse(line[(line.IndexOf(key) + key.Length)..].Replace("dB", "").Trim(), System.Globalization.CultureInfo.InvariantCulture);
     }
 }
