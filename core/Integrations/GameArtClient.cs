@@ -30,6 +30,7 @@ public sealed class GameArtClient(string serverUrl, string? apiKey)
             _cache[exe] = art;
             return art;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return null; }
+        // An answer that is not the server's JSON (a proxy's or portal's page) is no art either.
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException) { return null; }
     }
 }

@@ -33,14 +33,9 @@ public static class ClipServerApp
         var store = File.Exists(storePath) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(storePath))! : new Store();
         long maxBytes = config.GetValue("MaxBytes", 8L * 1024 * 1024);
         int maxSeconds = config.GetValue("MaxSeconds", 120);
+        // Read at each lookup, so games added to the file are known at once; none without it.
         var gamesPath = Path.Combine(data, "games.json");
-        if (!File.Exists(gamesPath))
-            File.WriteAllText(gamesPath, JsonSerializer.Serialize(new[]
-            {
-                new Game("wardogs.exe", "Wardogs", "https://clips.example/art/wardogs.png"),
-                new Game("hollowcross.exe", "Hollowcross", "https://clips.example/art/hollowcross.png"),
-            }));
-        var games = JsonSerializer.Deserialize<List<Game>>(File.ReadAllText(gamesPath))!;
+        List<Game> Games() => File.Exists(gamesPath) ? JsonSerializer.Deserialize<List<Game>>(File.ReadAllText(gamesPath))! : new();
 
         void Save() => File.WriteAllText(storePath, JsonSerializer.Serialize(store));
         IResult Refuse(int status, string message) => Results.Json(new { message }, statusCode: status);
@@ -123,25 +118,25 @@ public static class ClipServerApp
             return Results.File(Path.Combine(uploads, id + Path.GetExtension(upload.FileName)), type, enableRangeProcessing: true);
         });
 
-        app.MapGet("/api/public-config", () => Results.Json(new { discordAppId = config["DiscordAppId"] ?? "100000000000000001" }));
+        app.MapGet("/api/public-config", () => Results.Json(new { discordAppId = config["DiscordAppId"] }));
 
         app.MapGet("/forgot", () => Results.Content(
             "<html><body><h1>Reset your password</h1><p>This stand-in clip server has no mail service: ask its operator to reset your account.</p></body></html>",
             "text/html", Encoding.UTF8));
 
-        app.MapGet("/api/games/lookup", (string exe) => games.FirstOrDefault(g => g.Exe.Equals(exe, StringComparison.OrdinalIgnoreCase)) is { } g
+        app.MapGet("/api/games/lookup", (string exe) => Games().FirstOrDefault(g => g.Exe.Equals(exe, StringComparison.OrdinalIgnoreCase)) is { } g
             ? Results.Json(new { name = g.Name, iconUrl = g.IconUrl })
             : Results.NotFound());
 
-        // The update manifest describes the installer placed in Data/updates, if there is one.
+        // The update manifest describes the installer placed in Data/updates as UpdateVersion, when both are given.
         app.MapGet("/updates/manifest.json", () =>
         {
             var installer = Directory.Exists(Path.Combine(data, "updates")) ? Directory.GetFiles(Path.Combine(data, "updates")).FirstOrDefault() : null;
-            if (installer is null) return Results.NotFound();
+            if (installer is null || config["UpdateVersion"] is not { } version) return Results.NotFound();
             using var stream = File.OpenRead(installer);
             return Results.Json(new
             {
-                version = config["UpdateVersion"] ?? "99.0.0",
+                version,
                 url = Path.GetFileName(installer),
                 size = stream.Length,
                 sha256 = Convert.ToHexString(SHA256.HashData(stream)),

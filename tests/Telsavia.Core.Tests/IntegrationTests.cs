@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Telsavia.Core.Integrations;
 using Telsavia.Core.Update;
 using Telsavia.Stubs.DiscordStub;
@@ -19,9 +21,10 @@ public class IntegrationTests
     public async Task OnlyANewerVersionIsAnUpdate_AndItsInstallerDownloads()
     {
         var current = UpdateChecker.CurrentVersion;
-        await using (var same = await UpdateServerAsync(current))
+        foreach (var notNewer in new[] { current, new Version(current.Major - 1, 9) })
         {
-            using var checker = new UpdateChecker($"{same.Url}/updates/manifest.json");
+            await using var server = await UpdateServerAsync(notNewer);
+            using var checker = new UpdateChecker($"{server.Url}/updates/manifest.json");
             Assert.Null(await checker.CheckAsync());
         }
         await using var newer = await UpdateServerAsync(new Version(current.Major, current.Minor + 1, 0));
@@ -55,7 +58,12 @@ public class IntegrationTests
         Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", folder);
         await using var discord = new DiscordIpcStub(Path.Combine(folder, "discord-ipc-0"));
         var received = new TaskCompletionSource<JsonNode?>();
-        discord.ActivityReceived += activity => { if (activity is not null) received.TrySetResult(activity); };
+        var cleared = new TaskCompletionSource();
+        discord.ActivityReceived += activity =>
+        {
+            if (activity is not null) received.TrySetResult(activity);
+            else if (received.Task.IsCompleted) cleared.TrySetResult();
+        };
         using var presence = new DiscordPresence("100000000000000001");
 
         await presence.SetAsync(new PresenceStatus("Clipping Wardogs", "with LensCap", DateTime.UtcNow,
@@ -65,12 +73,17 @@ public class IntegrationTests
         Assert.Equal("Clipping Wardogs", activity["details"]!.GetValue<string>());
         Assert.Equal("with LensCap", activity["state"]!.GetValue<string>());
         Assert.Equal("Get LensCap", activity["buttons"]![0]!["label"]!.GetValue<string>());
+
+        // No game in front, or the setting off: the presence is cleared.
+        await presence.SetAsync(null);
+        await cleared.Task.WaitAsync(TimeSpan.FromSeconds(15));
     }
 
     [Fact]
     public async Task AKnownExeHasItsNameAndIcon_AndAnUnknownOneNone()
     {
         await using var server = await ClipServerHost.StartAsync();
+        File.WriteAllText(Path.Combine(server.Data, "games.json"), """[{ "Exe": "wardogs.exe", "Name": "Wardogs", "IconUrl": "https://clips.example/art/wardogs.png" }]""");
         var art = new GameArtClient(server.Url, null);
 
         var known = await art.LookupAsync("/games/wardogs/WARDOGS.EXE", "WARDOGS");
@@ -78,5 +91,11 @@ public class IntegrationTests
         Assert.Equal("Wardogs", known?.Name);
         Assert.Equal("https://clips.example/art/wardogs.png", known?.IconUrl);
         Assert.Null(await art.LookupAsync("/games/unknown.exe", "unknown"));
+
+        // A captive portal answers every address with its own page.
+        await using var portal = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        portal.MapGet("/{**any}", () => Results.Content("<html><body>Sign in to the Wi-Fi</body></html>", "text/html"));
+        await portal.StartAsync();
+        Assert.Null(await new GameArtClient(portal.Urls.First(), null).LookupAsync("/games/wardogs/wardogs.exe", "Wardogs"));
     }
 }
