@@ -127,7 +127,7 @@ public sealed class CaptureService : IAsyncDisposable
     public void StartStreaming(string ingestUrl)
     {
         if (Streaming) return;
-        _stream = FfmpegLocator.Start($"{ReplayBuffer.ScreenInput(30)} -c:v libx264 -preset veryfast -tune zerolatency -pix_fmt yuv420p -g 60 -b:v 4500k -maxrate 4500k -bufsize 9000k -f flv \"{ingestUrl}\"");
+        _stream = FfmpegLocator.Start($"-nostats -v error {ReplayBuffer.ScreenInput(30)} -c:v libx264 -preset veryfast -tune zerolatency -pix_fmt yuv420p -g 60 -b:v 4500k -maxrate 4500k -bufsize 9000k -f flv \"{ingestUrl}\"");
         var stream = _stream;
         var tail = new Queue<string>();
         stream.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lock (tail) { tail.Enqueue(e.Data); if (tail.Count > 3) tail.Dequeue(); } };

@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace Telsavia.Core.Capture;
 
 /// <summary>
@@ -23,5 +25,19 @@ public static class Highlights
     public static List<Moment> Between(DateTime fromUtc, DateTime toUtc)
     {
         lock (Moments) return Moments.Where(m => m.AtUtc >= fromUtc && m.AtUtc <= toUtc).ToList();
+    }
+
+    /// <summary>An ffmetadata text with a chapter per moment, given in seconds into the clip.</summary>
+    public static string ChapterMetadata(IReadOnlyList<(double At, string Kind)> moments)
+    {
+        var text = new StringBuilder(";FFMETADATA1\n");
+        // An mp4's chapter list starts at 0: an untitled lead-in keeps the first moment where it was.
+        if (moments.Count > 0) text.Append($"[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND={(long)(moments[0].At * 1000)}\ntitle=\n");
+        foreach (var (at, kind) in moments)
+        {
+            long ms = (long)(at * 1000);
+            text.Append($"[CHAPTER]\nTIMEBASE=1/1000\nSTART={ms}\nEND={ms + 1000}\ntitle={kind}\n");
+        }
+        return text.ToString();
     }
 }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Text;
 using Telsavia.Core.Config;
 
 namespace Telsavia.Core.Capture;
@@ -24,6 +23,8 @@ public sealed class ReplayBuffer : IAsyncDisposable
     private readonly string _folder = Path.Combine(Path.GetTempPath(), $"lenscap-buffer-{Environment.ProcessId}-{Guid.NewGuid().ToString("N")[..8]}");
     private readonly Dictionary<int, DateTime> _runStarts = new();
     private readonly Queue<string> _stderr = new();
+    // A clip's name is only taken once ffmpeg writes the file, so saves name and write one at a time.
+    private readonly SemaphoreSlim _saving = new(1, 1);
     private Process? _recorder;
     private int _run;
 
@@ -143,13 +144,21 @@ public sealed class ReplayBuffer : IAsyncDisposable
         var parts = picked.GroupBy(s => s.Run).OrderBy(g => g.Key).Select(g => g.ToList()).ToList();
         // Only the oldest part starts past the asked span, so only it is cut.
         double cut = Math.Max(0, covered - seconds);
-        // A destination is a temporary file outside the library: there only the newest part is kept.
-        for (int i = 0; destination is null && i < parts.Count - 1; i++)
+        await _saving.WaitAsync();
+        try
         {
-            var earlier = await JoinAsync(parts[i], i == 0 ? cut : 0, NewClipPath(_settings, game, suffix, ".mp4", parts[i][^1].EndUtc.ToLocalTime()), game);
-            EarlierPartSaved?.Invoke(earlier);
+            // A destination is a temporary file outside the library: there only the newest part is kept.
+            for (int i = 0; destination is null && i < parts.Count - 1; i++)
+            {
+                var earlier = await JoinAsync(parts[i], i == 0 ? cut : 0, NewClipPath(_settings, game, suffix, ".mp4", parts[i][^1].EndUtc.ToLocalTime()), game);
+                EarlierPartSaved?.Invoke(earlier);
+            }
+            return await JoinAsync(parts[^1], parts.Count == 1 ? cut : 0, destination ?? NewClipPath(_settings, game, suffix, ".mp4"), game);
         }
-        return await JoinAsync(parts[^1], parts.Count == 1 ? cut : 0, destination ?? NewClipPath(_settings, game, suffix, ".mp4"), game);
+        finally
+        {
+            _saving.Release();
+        }
     }
 
     private async Task<ClipResult> JoinAsync(List<Segment> part, double cut, string output, string game)
@@ -162,14 +171,7 @@ public sealed class ReplayBuffer : IAsyncDisposable
         var chapters = "";
         if (moments.Count > 0)
         {
-            // An mp4's chapter list starts at 0: an untitled lead-in keeps the first moment where it was.
-            var text = new StringBuilder($";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND={(long)(moments[0].AtUtc - startUtc).TotalMilliseconds}\ntitle=\n");
-            foreach (var m in moments)
-            {
-                long ms = (long)(m.AtUtc - startUtc).TotalMilliseconds;
-                text.Append($"[CHAPTER]\nTIMEBASE=1/1000\nSTART={ms}\nEND={ms + 1000}\ntitle={m.Kind}\n");
-            }
-            await File.WriteAllTextAsync(meta, text.ToString());
+            await File.WriteAllTextAsync(meta, Highlights.ChapterMetadata(moments.Select(m => ((m.AtUtc - startUtc).TotalSeconds, m.Kind)).ToList()));
             chapters = $"-i \"{meta}\" -map_metadata 1 -map_chapters 1";
         }
         try

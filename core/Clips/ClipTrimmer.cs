@@ -15,8 +15,13 @@ public static class ClipTrimmer
         var codecs = mode == TrimMode.Fast
             ? "-c copy -avoid_negative_ts make_zero"
             : "-c:v libx264 -preset veryfast -crf 18 -pix_fmt yuv420p -c:a aac -b:a 192k";
-        var args = $"-y -ss {FfmpegLocator.Seconds(start.TotalSeconds)} -i \"{source}\" -t {FfmpegLocator.Seconds((end - start).TotalSeconds)} " +
-                   $"-map 0:v? -map 0:a? {codecs} -movflags +faststart \"{output}\"";
+        // ffmpeg would keep the moment the cut starts after, moved to 0: the kept moments are written anew.
+        var meta = output + ".meta";
+        var moments = (await FfmpegLocator.ProbeAsync(source)).Chapters
+            .Where(c => c.Title != "" && c.At >= start.TotalSeconds && c.At < end.TotalSeconds).Select(c => (c.At - start.TotalSeconds, c.Title)).ToList();
+        await File.WriteAllTextAsync(meta, Highlights.ChapterMetadata(moments));
+        var args = $"-y -ss {FfmpegLocator.Seconds(start.TotalSeconds)} -i \"{source}\" -i \"{meta}\" -t {FfmpegLocator.Seconds((end - start).TotalSeconds)} " +
+                   $"-map 0:v? -map 0:a? -map_chapters 1 {codecs} -movflags +faststart \"{output}\"";
         try
         {
             await FfmpegLocator.RunAsync(args, TimeSpan.FromMinutes(30), CancellationToken.None);
@@ -26,6 +31,10 @@ public static class ClipTrimmer
             // A half-written output would show up in the library as a broken clip.
             try { File.Delete(output); } catch (IOException) { }
             throw;
+        }
+        finally
+        {
+            File.Delete(meta);
         }
     }
 }

@@ -19,19 +19,22 @@ public class CaptureTests
     {
         var settings = TestEnv.Settings();
         var statuses = new List<ServiceStatus>();
-        ClipResult? saved = null;
+        var saved = new List<ClipResult>();
         await using var service = new CaptureService(settings);
         service.StatusChanged += statuses.Add;
-        service.ClipSaved += clip => saved = clip;
+        service.ClipSaved += saved.Add;
         await service.StartAsync();
         await Task.Delay(5000);
         Highlights.Add("bookmark", 1f);
         await Task.Delay(1000);
 
-        var clip = await service.SaveClipAsync(3);
+        // The clip hotkey pressed twice: each save is a file of its own, announced once.
+        var clips = await Task.WhenAll(service.SaveClipAsync(3), service.SaveClipAsync(3));
+        var clip = clips[0];
 
         Assert.NotNull(clip);
-        Assert.Same(clip, saved);
+        Assert.Equal(clips.Select(c => c!.Path).Order(), saved.Select(c => c.Path).Order());
+        Assert.Equal(2, Directory.GetFiles(Path.GetDirectoryName(clip.Path)!).Length);
         Assert.Equal(Path.Combine(settings.ClipDirectory, "Desktop"), Path.GetDirectoryName(clip.Path));
         Assert.StartsWith("Desktop 20", Path.GetFileName(clip.Path));
         var probe = await TestEnv.ProbeAsync(clip.Path);

@@ -1,5 +1,6 @@
 using Telsavia.Core.Capture;
 using Telsavia.Core.Clips;
+using Telsavia.Core.Editing;
 
 namespace Telsavia.Core.Tests;
 
@@ -63,10 +64,14 @@ public class ClipLibraryTests
     [Theory]
     [InlineData(TrimMode.Fast)]
     [InlineData(TrimMode.Precise)]
-    public async Task TrimGivesTheAskedLength(TrimMode mode)
+    public async Task TrimGivesTheAskedLengthWithTheMomentsInside(TrimMode mode)
     {
         var folder = TestEnv.NewFolder();
-        var source = await TestEnv.VideoAsync(Path.Combine(folder, "source.mp4"), 6);
+        // A capture with moments at 2 s (cut away) and 3.5 s (kept).
+        var source = Path.Combine(folder, "source.mp4");
+        File.WriteAllText(source + ".txt", Highlights.ChapterMetadata([(2, "bookmark"), (3.5, "bookmark")]));
+        await FfmpegLocator.RunAsync($"-i \"{await TestEnv.VideoAsync(Path.Combine(folder, "raw.mp4"), 6)}\" -i \"{source}.txt\" -map 0 -map_chapters 1 -c copy \"{source}\"",
+            TimeSpan.FromMinutes(1), CancellationToken.None);
         var output = Path.Combine(folder, "out.mp4");
 
         // Cut between keyframes (one a second): Fast keeps the frames from the keyframe before,
@@ -77,6 +82,9 @@ public class ClipLibraryTests
         var frames = await FfmpegLocator.RunProbeAsync($"-v error -select_streams v -count_packets -show_entries stream=nb_read_packets -of csv=p=0 \"{output}\"",
             TimeSpan.FromSeconds(30), CancellationToken.None);
         Assert.InRange(int.Parse(frames), 59, mode == TrimMode.Precise ? 61 : 91);
+        var proxy = new ProxyCache(Path.Combine(folder, "proxies")).Get(output)!;
+        for (int i = 0; i < 300 && !proxy.Ready; i++) await Task.Delay(100);
+        Assert.Equal(1.0, Assert.Single(proxy.Info.Moments).At, 0.05);
     }
 
     [Fact]
