@@ -24,9 +24,7 @@ public sealed class DiscordPresence : IDisposable
     /// <summary>Shows the status; null clears it. An unchanged status is not sent again.</summary>
     public Task SetAsync(PresenceStatus? status)
     {
-        // A record compares arrays by reference, so the buttons are compared by what they hold.
-        if (status == _last || (status is not null && _last is not null && status.Buttons.SequenceEqual(_last.Buttons) && status with { Buttons = _last.Buttons } == _last))
-            return Task.CompletedTask;
+        if (status == _last) return Task.CompletedTask;
         _last = status;
         try
         {

@@ -31,6 +31,6 @@ public sealed class GameArtClient(string serverUrl, string? apiKey)
             return art;
         }
         // An answer that is not the server's JSON (a proxy's or portal's page) is no art either.
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException) { return null; }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidOperationException) { return null; }
     }
 }

@@ -302,8 +302,9 @@ public partial class StudioWindow : Window
         item.Opacity = OpacitySlider.Value;
         item.FadeIn = Number(FadeInBox, item.FadeIn, 0);
         item.FadeOut = Number(FadeOutBox, item.FadeOut, 0);
-        // A video item's sound is its linked items on the audio lanes: the level goes to them.
-        foreach (var part in _project.TrackOf(item)?.Kind == TrackKind.Video ? Group(item) : new[] { item }) part.Volume = VolumeSlider.Value;
+        // A video item's sound is its linked items on the audio lanes: a moved slider sets them all.
+        if (Math.Abs(VolumeSlider.Value - item.Volume) > 0.0001)
+            foreach (var part in _project.TrackOf(item)?.Kind == TrackKind.Video ? Group(item) : new[] { item }) part.Volume = VolumeSlider.Value;
         item.Fill = FillBox.IsChecked == true;
         item.FocusX = FocusXSlider.Value;
         item.FocusY = FocusYSlider.Value;

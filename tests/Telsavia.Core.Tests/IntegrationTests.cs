@@ -92,10 +92,16 @@ public class IntegrationTests
         Assert.Equal("https://clips.example/art/wardogs.png", known?.IconUrl);
         Assert.Null(await art.LookupAsync("/games/unknown.exe", "unknown"));
 
-        // A captive portal answers every address with its own page.
+        // A captive portal answers every address with its own page, some in a charset .NET does not know.
         await using var portal = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
-        portal.MapGet("/{**any}", () => Results.Content("<html><body>Sign in to the Wi-Fi</body></html>", "text/html"));
+        portal.MapGet("/{**any}", (HttpContext context) =>
+        {
+            context.Response.ContentType = context.Request.Query["exe"] == "login.exe" ? "text/html; charset=windows-1252" : "text/html";
+            return context.Response.WriteAsync("<html><body>Sign in to the Wi-Fi</body></html>");
+        });
         await portal.StartAsync();
-        Assert.Null(await new GameArtClient(portal.Urls.First(), null).LookupAsync("/games/wardogs/wardogs.exe", "Wardogs"));
+        var behindPortal = new GameArtClient(portal.Urls.First(), null);
+        Assert.Null(await behindPortal.LookupAsync("/games/wardogs/wardogs.exe", "Wardogs"));
+        Assert.Null(await behindPortal.LookupAsync("/games/login.exe", "Login"));
     }
 }
