@@ -15,7 +15,7 @@ public static class ClipTrimmer
         var codecs = mode == TrimMode.Fast
             ? "-c copy -avoid_negative_ts make_zero"
             : "-c:v libx264 -preset veryfast -crf 18 -pix_fmt yuv420p -c:a aac -b:a 192k";
-        // ffmpeg would keep the moment the cut starts after, moved to 0: the kept moments are written anew.
+        // ffmpeg would keep the chapter the cut starts inside, moved to 0 (a moment cut away): the kept moments are written anew.
         var meta = output + ".meta";
         var moments = (await FfmpegLocator.ProbeAsync(source)).Chapters
             .Where(c => c.Title != "" && c.At >= start.TotalSeconds && c.At < end.TotalSeconds).Select(c => (c.At - start.TotalSeconds, c.Title)).ToList();
