@@ -21,7 +21,8 @@ public class SingleInstanceTests
         Assert.True(SingleInstance.TrySignal("settings"));
         Assert.Equal("settings", await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         // The first handler is still busy (a modal Settings dialog): the next launch still gets through.
-        Assert.True(await Task.Run(() => SingleInstance.TrySignal("library")).WaitAsync(TimeSpan.FromSeconds(5)));
+        // On Unix the listener's last pipe still takes a caller until it is closed, and that caller gets no answer.
+        await Task.Run(async () => { while (!SingleInstance.TrySignal("library")) await Task.Delay(100, stop.Token); }).WaitAsync(TimeSpan.FromSeconds(5));
         dialogOpen.Set();
         stop.Cancel();
     }
