@@ -34,8 +34,10 @@ public partial class App : Application
     private ClipLibrary? _library;
     private MainWindow? _window;
     private StreamWriter? _logFile;
+    private readonly Lock _logLock = new();
     private DispatcherTimer? _updateTimer;
     private bool _updatePromptOpen;
+    private EventHandler? _updateBalloonClicked;
     private DiscordPresence? _presence;
     private DispatcherTimer? _presenceTimer;
     private string? _presenceGame;
@@ -152,7 +154,7 @@ public partial class App : Application
         // With "--startup" the relaunch marker is not read, because the || short-circuits. The
         // marker then remains until a later launch consumes it.
         var startedWithWindows = e.Args.Any(a => a.Equals("--startup", StringComparison.OrdinalIgnoreCase)) || ConsumeUpdateRelaunch();
-        var hasDashboardMode = e.Args.Any(a => a is "--settings" or "--streaming" or "--account");
+        var hasDashboardMode = e.Args.Any(a => a.ToLowerInvariant() is "--settings" or "--streaming" or "--account");
         // The library opens when asked for, or on a plain manual launch. It does not open on a
         // Windows-startup launch or when another dashboard flag was given.
         if (e.Args.Any(a => a.Equals("--library", StringComparison.OrdinalIgnoreCase)) || (!startedWithWindows && !hasDashboardMode))
@@ -488,7 +490,8 @@ public partial class App : Application
     private void ShowBalloon(string title, string message, ToolTipIcon icon)
     {
         // The balloon shows for 4000 ms. A notification failure is only logged and never
-        // interrupts clipping.
+        // interrupts clipping. A click on this balloon is not a click on an earlier update balloon.
+        if (_tray is not null) _tray.BalloonTipClicked -= _updateBalloonClicked;
         try { _tray?.ShowBalloonTip(4000, title, message, icon); }
         catch (Exception ex) { WriteLog($"Notification failed: {ex.Message}"); }
     }
@@ -676,14 +679,14 @@ public partial class App : Application
         {
             ShowBalloon($"LensCap {update.Version} is available", "Click to see what changed and install it.", ToolTipIcon.Info);
             if (_tray is not null)
-                _tray.BalloonTipClicked += OpenUpdateFromBalloon;
+                _tray.BalloonTipClicked += _updateBalloonClicked = OpenUpdateFromBalloon;
             return;
         }
 
         ShowUpdateDialog(update);
 
-        // The handler removes itself after one click, so a later balloon does not reopen this
-        // update.
+        // The handler removes itself after one click, and the next balloon of any kind removes it
+        // (ShowBalloon), so a later balloon does not reopen this update.
         void OpenUpdateFromBalloon(object? s, EventArgs e)
         {
             _tray!.BalloonTipClicked -= OpenUpdateFromBalloon;
@@ -788,9 +791,9 @@ public partial class App : Application
 
     public void RefreshHotkeys()
     {
-        // Unregistering first keeps the new registration from colliding with this app's own old
-        // hotkeys.
-        _hotkeys?.UnregisterAll();
+        // Disposing the old manager first unregisters its hotkeys, so the new registration does not
+        // collide with them, and frees its message window.
+        _hotkeys?.Dispose();
         RegisterHotkeys();
     }
 
@@ -852,7 +855,8 @@ public partial class App : Application
 
     public void WriteLog(string message)
     {
-        try { _logFile?.WriteLine($"{DateTime.Now:HH:mm:ss} {message}"); }
+        // Capture threads, background tasks and the UI all log, so writes take turns.
+        try { lock (_logLock) _logFile?.WriteLine($"{DateTime.Now:HH:mm:ss} {message}"); }
         catch (Exception) { }
     }
 

@@ -280,8 +280,9 @@ sealed class StudioPreview : FrameworkElement
         if (frame.IsEmpty) return;
         Point p = e.GetPosition(this);
 
-        // A grab on the selection's handle resizes the selection rather than choosing a new one.
-        if (Selected is { } sel && sel.Covers(Time) && Bounds(sel, frame) is { } b)
+        // A grab on the selection's handle, drawn only while it is a visible layer, resizes the
+        // selection rather than choosing a new one.
+        if (Selected is { } sel && sel.Covers(Time) && Layers().Contains(sel) && Bounds(sel, frame) is { } b)
             if (new Rect(b.Right - 9, b.Bottom - 9, 18, 18).Contains(p)) { Begin(Drag.Resize, p); e.Handled = true; return; }
 
         // Hit testing runs over the layers in reverse drawing order, so the click lands on the
@@ -315,7 +316,7 @@ sealed class StudioPreview : FrameworkElement
 
         if (_drag == Drag.None)
         {
-            Cursor = Bounds(Selected, frame) is { } b && Selected.Covers(Time)
+            Cursor = Bounds(Selected, frame) is { } b && Selected.Covers(Time) && Layers().Contains(Selected)
                 ? new Rect(b.Right - 9, b.Bottom - 9, 18, 18).Contains(p) ? System.Windows.Input.Cursors.SizeNWSE
                     : b.Contains(p) ? System.Windows.Input.Cursors.SizeAll : null
                 : null;

@@ -43,6 +43,7 @@ internal sealed class TimelineControl : FrameworkElement
     private double _pps = 40, _offset, _playhead;
     private Mode _mode;
     private Point _down;
+    private double _downOffset;
     private double? _snapAt;
     private List<(EditItem Item, double Start, double In, double Duration)> _orig = new();
     public double PixelsPerSecond { get => _pps; set { _pps = Math.Clamp(value, 1.5, 800); ViewChanged?.Invoke(); InvalidateVisual(); } }
@@ -366,6 +367,7 @@ internal sealed class TimelineControl : FrameworkElement
         if (Project == null) return;
         var p = e.GetPosition(this);
         _down = p;
+        _downOffset = _offset;
 
         if (p.X < HeaderWidth)
         {
@@ -436,7 +438,8 @@ internal sealed class TimelineControl : FrameworkElement
             return;
         }
         var (anchor, oStart, oIn, oDur) = _orig[0];
-        double delta = (p.X - _down.X) / _pps;
+        // The view may have scrolled since the grab, so that scroll counts toward the move too.
+        double delta = (p.X - _down.X) / _pps + _offset - _downOffset;
         _snapAt = null;
         switch (_mode)
         {
@@ -549,6 +552,8 @@ internal sealed class TimelineControl : FrameworkElement
                          || Project?.TrackOf(_orig[0].Item1) == null;
             EditCommitted?.Invoke();
             if (!moved) Changed?.Invoke();
+            // Nothing is being dragged any more, so a later drop snaps to these items too.
+            _orig.Clear();
         }
         InvalidateVisual();
     }
