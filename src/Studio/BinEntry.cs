@@ -68,15 +68,7 @@ public sealed class BinEntry
         var ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
         var isImage = ProxyMedia.IsImageFile(path);
 
-        bool isAudio;
-        if (ext == ".mp3" || ext == ".wav" || ext == ".m4a" || ext == ".aac" || ext == ".ogg" || ext == ".flac")
-        {
-            isAudio = true;
-        }
-        else
-        {
-            isAudio = false;
-        }
+        bool isAudio = ext == ".mp3" || ext == ".wav" || ext == ".m4a" || ext == ".aac" || ext == ".ogg" || ext == ".flac";
         // Pictures take precedence over sound, and anything unrecognised is treated as video.
         var kind = isImage ? "Picture" : isAudio ? "Sound" : "Video";
         return new BinEntry(
