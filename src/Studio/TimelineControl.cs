@@ -109,7 +109,7 @@ internal sealed class TimelineControl : FrameworkElement
 
     public void Relayout() { InvalidateMeasure(); InvalidateVisual(); }
 
-    // --- Rendering (HDR '26) --------------------------------------------------
+    // --- Rendering --------------------------------------------------------------
     private IEnumerable<EditItem> Group(EditItem item)
         => item.LinkId != null && Project != null
             ? Project.AllItems.Where(i => i.LinkId == item.LinkId)
@@ -336,7 +336,7 @@ internal sealed class TimelineControl : FrameworkElement
             {
                 // Peaks are indexed at 50 bins per source second; times outside the array,
                 // including negative ones, draw as silence.
-                int bin = (int)(item.SourceTimeAt(T(x)) * 50);
+                int bin = (int)(item.SourceTimeAt(T(x)) * ProxyMedia.PeaksPerSecond);
                 double level = bin >= 0 && bin < peaks.Length ? peaks[bin] / 255.0 : 0;
                 pts.Add(new Point(x, mid - Math.Min(half, level * half * vol)));
             }
@@ -382,10 +382,10 @@ internal sealed class TimelineControl : FrameworkElement
             return;
         }
         // Clicks on the ruler or below the last lane start a scrub instead of an item edit.
-        if (p.Y < RulerHeight || LaneAt(p.Y) is not var (track2, _, _)) { StartScrub(p); e.Handled = true; return; }
+        if (p.Y < RulerHeight || LaneAt(p.Y) is not var (lane, _, _)) { StartScrub(p); e.Handled = true; return; }
 
         // A 2 px slack makes thin items easier to hit; when items overlap the selected one wins.
-        EditItem? hit = track2.Items.Where(i => X(i.Start) - 2 <= p.X && p.X <= X(i.End) + 2).OrderByDescending(i => i == Selected).FirstOrDefault();
+        EditItem? hit = lane.Items.Where(i => X(i.Start) - 2 <= p.X && p.X <= X(i.End) + 2).OrderByDescending(i => i == Selected).FirstOrDefault();
         if (hit == null) { Select(null); StartScrub(p); e.Handled = true; return; }
 
         Select(hit);
@@ -472,7 +472,7 @@ internal sealed class TimelineControl : FrameworkElement
                 double lo = -oStart;
                 // For video the start cannot move earlier than the source's first frame of any
                 // group member; -In/Speed is how far back each can go.
-                if (anchor.Kind == ItemKind.Video) lo = Math.Max(lo, _orig.Max(o => -o.In / Math.Max(0.01, o.Item1.Speed)));
+                if (anchor.Kind == ItemKind.Video) lo = Math.Max(lo, _orig.Max(o => -o.In / Math.Max(0.01, o.Item.Speed)));
                 // Keeps at least 0.1 s of duration.
                 delta = Math.Clamp(delta, lo, oDur - 0.1);
                 if (SnapTime(oStart + delta) is { } sn) { delta = Math.Clamp(sn - oStart, lo, oDur - 0.1); _snapAt = oStart + delta; }
@@ -491,8 +491,8 @@ internal sealed class TimelineControl : FrameworkElement
                 double hi = double.MaxValue;
                 // The end is bounded by the remaining source length of each video member; a
                 // SourceDuration of zero or less leaves that member unbounded.
-                foreach (var o in _orig.Where(o => o.Item1.Kind == ItemKind.Video && o.Item1.SourceDuration > 0))
-                    hi = Math.Min(hi, (o.Item1.SourceDuration - o.In) / Math.Max(0.01, o.Item1.Speed) - o.Duration);
+                foreach (var o in _orig.Where(o => o.Item.Kind == ItemKind.Video && o.Item.SourceDuration > 0))
+                    hi = Math.Min(hi, (o.Item.SourceDuration - o.In) / Math.Max(0.01, o.Item.Speed) - o.Duration);
                 delta = Math.Clamp(delta, 0.1 - oDur, hi);
                 if (SnapTime(oStart + oDur + delta) is { } sn) { delta = Math.Clamp(sn - oStart - oDur, 0.1 - oDur, hi); _snapAt = oStart + oDur + delta; }
                 foreach (var (it, _, _, dur) in _orig) it.Duration = dur + delta;
@@ -522,7 +522,7 @@ internal sealed class TimelineControl : FrameworkElement
         if (Project == null || Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) return null;
         // Items being dragged are excluded so an item never snaps to itself or its linked
         // partners.
-        var moving = _orig.Select(o => o.Item1).ToHashSet();
+        var moving = _orig.Select(o => o.Item).ToHashSet();
         // The tolerance is fixed in pixels, so at 40 px/s it is 0.225 s; it shrinks to the best
         // distance found, so the nearest candidate wins.
         double tol = SnapPixels / _pps;
@@ -548,8 +548,8 @@ internal sealed class TimelineControl : FrameworkElement
         {
             // A drag that changed nothing, or whose anchor has left the project, still commits;
             // Changed is raised again only when nothing moved.
-            bool moved = _orig.Any(o => Math.Abs(o.Item1.Start - o.Item2) > 0.000001 || Math.Abs(o.Item1.Duration - o.Item4) > 0.000001)
-                         || Project?.TrackOf(_orig[0].Item1) == null;
+            bool moved = _orig.Any(o => Math.Abs(o.Item.Start - o.Start) > 0.000001 || Math.Abs(o.Item.Duration - o.Duration) > 0.000001)
+                         || Project?.TrackOf(_orig[0].Item) == null;
             EditCommitted?.Invoke();
             if (!moved) Changed?.Invoke();
             // Nothing is being dragged any more, so a later drop snaps to these items too.
