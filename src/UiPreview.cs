@@ -75,7 +75,7 @@ internal static class UiPreview
             // A label, on the primary track, so every kind of item is in the one screenshot.
             project.Tracks[0].Items.Add(new Telsavia.Core.Editing.EditItem
             {
-                Kind = Telsavia.Core.Editing.ItemKind.Title,
+                Kind = Telsavia.Core.Editing.ItemKind.Text,
                 Text = "Last one standing",
                 Start = 4,
                 Duration = 14,

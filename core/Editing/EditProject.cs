@@ -4,17 +4,12 @@ namespace Telsavia.Core.Editing;
 
 public enum TrackKind { Video, Audio }
 
-/// <summary>
-/// Media (a video or sound file's picture or sound), pictures and captions. The timeline calls the
-/// media kind Video and the monitor Clip; captions are Text and Title: the same kinds.
-/// </summary>
+/// <summary>Media (a video or sound file's picture or sound), pictures and captions.</summary>
 public enum ItemKind
 {
     Video,
-    Clip = Video,
     Image,
     Text,
-    Title = Text,
 }
 
 /// <summary>One block on a track. Times are timeline seconds; In/Out are seconds of the source.</summary>

@@ -126,7 +126,7 @@ sealed class StudioPreview : FrameworkElement
 
         switch (item.Kind)
         {
-            case ItemKind.Clip when item.Source is { } clip:
+            case ItemKind.Video when item.Source is { } clip:
                 if (Frames?.Frame(clip, item.SourceTimeAt(Time)) is { } bmp && Bounds(item, frame) is not null)
                     DrawPicture(dc, bmp, item, frame);
                 else if (Bounds(item, frame) is { } box)
@@ -163,9 +163,9 @@ sealed class StudioPreview : FrameworkElement
         // still is treated as square; anything else, such as text, has no picture layout.
         double aspect = item.Kind switch
         {
-            ItemKind.Clip when Proxies?.Get(item.Source) is { Info: { } i } && i.Width > 0 && i.Height > 0 => (double)i.Width / i.Height,
+            ItemKind.Video when Proxies?.Get(item.Source) is { Info: { } i } && i.Width > 0 && i.Height > 0 => (double)i.Width / i.Height,
             ItemKind.Image when item.Source is not null && Frames?.Still(item.Source) is { PixelHeight: > 0 } s => (double)s.PixelWidth / s.PixelHeight,
-            ItemKind.Clip => 16.0 / 9,
+            ItemKind.Video => 16.0 / 9,
             ItemKind.Image => 1,
             _ => 0
         };

@@ -18,8 +18,6 @@ public class StudioTests
         Assert.Equal(1, item.ZoomAt(9));
         Assert.Equal(1.25, item.ZoomAt(12), 6);
         Assert.Equal(1.5, item.ZoomAt(20));
-        Assert.Equal(ItemKind.Clip, ItemKind.Video);
-        Assert.Equal(ItemKind.Title, ItemKind.Text);
     }
 
     [Fact]
@@ -90,7 +88,7 @@ public class StudioTests
         var picture = (await project.AddMediaAsync(await TestEnv.PictureAsync(Path.Combine(folder, "p.png")), 3, track: 2))[0];
         picture.Fill = true;
         picture.Duration = 1;
-        var text = new EditItem { Kind = ItemKind.Title, Text = "Last one standing", Start = 0.5, Duration = 2, Opacity = 0.8 };
+        var text = new EditItem { Kind = ItemKind.Text, Text = "Last one standing", Start = 0.5, Duration = 2, Opacity = 0.8 };
         project.Tracks[0].Items.Add(text);
         var png = await TestEnv.PictureAsync(Path.Combine(folder, "text.png"));
         var output = Path.Combine(folder, "export.mp4");
