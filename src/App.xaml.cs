@@ -68,7 +68,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             WriteCrash($"Settings could not be loaded: {ex}");
-            System.Windows.MessageBox.Show($"LensCap could not read its settings:\n\n{ex.Message}\n\nDetails are in {CrashLogPath}.", "LensCap", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show($"LensCap could not read its settings:\n\n{ex.Message}\n\nDetails are in {CrashLogPath}.", "LensCap", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown();
             return;
         }
@@ -104,7 +104,7 @@ public partial class App : Application
             // exits. No other argument is forwarded.
             var command = e.Args.Any(a => a.Equals("--settings", StringComparison.OrdinalIgnoreCase)) ? "settings" : "library";
             if (!SingleInstance.TrySignal(command))
-                System.Windows.MessageBox.Show("LensCap is already running, but it did not respond. Look for it in the system tray, or end the LensCap task and start it again.", "LensCap", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show("LensCap is already running, but it did not respond. Look for it in the system tray, or end the LensCap task and start it again.", "LensCap", MessageBoxButton.OK, MessageBoxImage.Information);
             Shutdown();
             return;
         }
@@ -116,7 +116,7 @@ public partial class App : Application
             WriteLog($"UNHANDLED: {args.Exception}");
             args.Handled = true;
             if (_shutdown.IsCancellationRequested) return;
-            System.Windows.MessageBox.Show("LensCap hit an unexpected error:\n\n" + args.Exception.Message, "LensCap", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show("LensCap hit an unexpected error:\n\n" + args.Exception.Message, "LensCap", MessageBoxButton.OK, MessageBoxImage.Error);
         };
 
         // The log file is opened only after the single-instance check, so a second copy that exits
@@ -437,7 +437,7 @@ public partial class App : Application
         Icon icon;
         try
         {
-            var resource = System.Windows.Application.GetResourceStream(new Uri("lenscap.ico", UriKind.Relative))
+            var resource = Application.GetResourceStream(new Uri("lenscap.ico", UriKind.Relative))
                 ?? throw new InvalidOperationException("The logo resource is missing from the build.");
             // The resource stream is disposed once the Icon has been read from it.
             using var stream = resource.Stream;
@@ -451,7 +451,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            ((App)System.Windows.Application.Current).WriteLog("Tray icon unavailable, using the system default: " + ex.Message);
+            ((App)Current).WriteLog("Tray icon unavailable, using the system default: " + ex.Message);
             // Shared system icon - deliberately never disposed.
             icon = SystemIcons.Application;
         }
@@ -811,8 +811,8 @@ public partial class App : Application
     {
         try
         {
-            Directory.CreateDirectory(Telsavia.Core.Config.TelsaviaSettings.ConfigDirectory);
-            var path = Path.Combine(Telsavia.Core.Config.TelsaviaSettings.ConfigDirectory, "telsavia.log");
+            Directory.CreateDirectory(TelsaviaSettings.ConfigDirectory);
+            var path = Path.Combine(TelsaviaSettings.ConfigDirectory, "telsavia.log");
             // A log over 2 MB is rotated to ".old", replacing any previous one, so at most about 4
             // MB is kept.
             if (File.Exists(path) && new FileInfo(path).Length > 2 * 1024 * 1024) File.Move(path, path + ".old", overwrite: true);
