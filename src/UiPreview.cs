@@ -167,8 +167,7 @@ internal static class UiPreview
     private static List<Telsavia.Core.Clips.ClipInfo> SampleClips()
     {
         // Thumbnails already cached on disk are reused, if there are any.
-        string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Telsavia");
-        string cache = Path.Combine(appData, "thumbnails");
+        string cache = Telsavia.Core.Clips.ClipLibrary.ThumbnailDirectory;
         // At most 12 cached thumbnails are used, and they are cycled over the rows by index. With
         // none, ThumbnailPath is null.
         string[] thumbs = Directory.Exists(cache) ? Directory.GetFiles(cache, "*.jpg").Take(12).ToArray() : Array.Empty<string>();

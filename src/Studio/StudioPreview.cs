@@ -355,8 +355,8 @@ sealed class StudioPreview : FrameworkElement
 
     static double Snap(double v)
     {
-        foreach (double second in new[] { .5, 1.0 / 3, 2.0 / 3 })
-            if (Math.Abs(v - second) < .012) return second;
+        foreach (double guide in new[] { .5, 1.0 / 3, 2.0 / 3 })
+            if (Math.Abs(v - guide) < .012) return guide;
         return v;
     }
 
