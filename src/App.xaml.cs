@@ -277,7 +277,7 @@ public partial class App : Application
         if (Settings.ShowNotificationOnClip)
         {
             // Sizes use integer division. For example, 52,428,800 bytes shows as 50MB.
-            ShowBalloon($"Clip saved", $"{clip.GameName} • {clip.Duration.TotalSeconds:F0}s • {clip.SizeBytes / 1024 / 1024}MB", ToolTipIcon.Info);
+            ShowBalloon("Clip saved", $"{clip.GameName} • {clip.Duration.TotalSeconds:F0}s • {clip.SizeBytes / 1024 / 1024}MB", ToolTipIcon.Info);
         }
         Dispatcher.Invoke(() => _window?.AddClip(clip.Path));
     }
@@ -871,7 +871,7 @@ public partial class App : Application
         // included.
         if (_service is not null) await _service.DisposeAsync();
         if (_library is not null) await _library.SaveIndexAsync();
-        WriteLog($"--- LensCap stopped ---");
+        WriteLog("--- LensCap stopped ---");
         _logFile?.Dispose();
         _tray?.Dispose();
         _shutdown.Cancel();

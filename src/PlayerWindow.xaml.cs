@@ -344,7 +344,7 @@ public partial class PlayerWindow
     {
         Controls.Visibility = Visibility.Visible;
         TitleOverlay.Visibility = Visibility.Visible;
-        Cursor = System.Windows.Input.Cursors.Arrow;
+        Cursor = Cursors.Arrow;
         if (_fullscreen && _playing)
         {
             // Restarting the timer pushes the hide time 2.5 s past the latest movement.
@@ -361,7 +361,7 @@ public partial class PlayerWindow
             return;
         Controls.Visibility = Visibility.Collapsed;
         TitleOverlay.Visibility = Visibility.Collapsed;
-        Cursor = System.Windows.Input.Cursors.None;
+        Cursor = Cursors.None;
     }
 
     private void OnTrim(object sender, RoutedEventArgs e)

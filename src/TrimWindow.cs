@@ -312,7 +312,7 @@ public partial class TrimWindow : Window
         string output = BuildOutputPath();
 
         IsEnabled = false;
-        Cursor = System.Windows.Input.Cursors.Wait;
+        Cursor = Cursors.Wait;
 
         // The player must let go of the source before the original can be deleted; the window is
         // disabled so nothing can restart it meanwhile.

@@ -154,7 +154,7 @@ sealed class StudioPreview : FrameworkElement
     /// <summary>Where the item sits on screen right now: where it is and how big it is.</summary>
     public Rect? Bounds(EditItem item, Rect frame) => item.Kind == ItemKind.Text
         ? TextBounds(item, frame, VisualTreeHelper.GetDpi(this).PixelsPerDip)
-        : Layout(item, frame) is (var target, _) ? target : (Rect?)null;
+        : Layout(item, frame) is (var target, _) ? target : null;
 
     /// <returns>The shape being cut, and the picture being cut to it.</returns>
     (Rect Target, Rect Drawn)? Layout(EditItem item, Rect frame)
